@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using Zen.Lib;
 using Zen.Lib.Config;
@@ -236,7 +235,7 @@ internal static class MeleeReliableBlock
         var matches = new[]
         {
             new CodeMatch(Call, AccessTools.DeclaredMethod(typeof(Character), nameof(Character.AddStaggerDamage))),
-            new CodeMatch(c => c.IsStloc(11)) // bool isStagger = stagger;
+            new CodeMatch(c => c.IsStloc() && c.operand is LocalBuilder { LocalIndex: 11 }) // bool isStagger = stagger;
         };
 
         Func<bool, Humanoid, ItemDrop.ItemData, bool> checkReliableBlock = ShouldApplyReliableBlock;
@@ -348,7 +347,7 @@ internal static class Mounts
         
         var matches = new CodeMatch[]
         {
-            Ldarg_S, Ldarg_2, Or, Ldarg_S, Or, Ldarg_S, Or, Brfalse
+            new(Ldarg_S), new(Ldarg_2), new(Or), new(Ldarg_S), new(Or), new(Ldarg_S), new(Or), new(Brfalse)
         };
 
         return new CodeMatcher(codes)
