@@ -70,9 +70,9 @@ namespace ZenCombat.Section
 
             static Configs()
             {
-                // The table is rebuilt only when the setting changes. It is cleared first so that
-                // removed names stop applying.
-                AttackAnim.SettingChanged += (_, _) =>
+                // The table is built at start and rebuilt when the setting changes. It is cleared
+                // first so that removed names stop applying.
+                System.EventHandler rebuild = (_, _) =>
                 {
                     AttackAnimValues.Clear();
 
@@ -88,6 +88,8 @@ namespace ZenCombat.Section
                             (float.TryParse(value, System.Globalization.NumberStyles.Float, culture, out var pushback) ? pushback : 1.0F));
                     }
                 };
+                rebuild(null, null);
+                AttackAnim.SettingChanged += rebuild;
             }
         }
 
