@@ -10,10 +10,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) => (GUID, Name, Version) = (guid, name, version);
+        public BepInPlugin(string guid, string name, string version) { }
     }
 
     /// <summary>The loader adds the plug-in to a GameObject, which runs its Awake.</summary>

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum GamepadInput { None, ButtonA, ButtonB, ButtonX, ButtonY, TriggerL, TriggerR }
+public enum GamepadInput { None, ButtonA, TriggerL }
 
 public class Character : MonoBehaviour
 {
@@ -181,7 +181,7 @@ public class Player : Humanoid
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
@@ -227,7 +227,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, OneHandedWeapon, Bow, Shield, TwoHandedWeapon }
+        public enum ItemType { None, OneHandedWeapon, Shield, TwoHandedWeapon }
 
         public SharedData m_shared = new();
         public int m_quality = 1;

@@ -62,9 +62,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -96,9 +94,5 @@ namespace UnityEngine
         public static int Max(int a, int b) => Math.Max(a, b);
     }
 
-    public enum KeyCode
-    {
-        None = 0, Space = 32, E = 101, F = 102, G = 103, Q = 113, R = 114, V = 118, X = 120, Z = 122,
-        LeftShift = 304, LeftControl = 306, LeftAlt = 308, Mouse1 = 324
-    }
+    public enum KeyCode { None = 0, Space = 32, G = 103, Mouse1 = 324 }
 }

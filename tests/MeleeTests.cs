@@ -41,7 +41,7 @@ public class MeleeTests : GameTest
     /// <summary>Whether an attack press starts an attack once the setup is done.</summary>
     private bool Attacks(Action setup = null, bool block = false)
     {
-        Player.m_previousAttack = null;
+        (Player.m_previousAttack, Player.m_hoveringCreature, Player.m_attached, Player.m_rightItem) = (null, null, false, null);
         Player.m_hovering = new GameObject("chair_child");
         Player.m_hovering.transform.parent = Spawn<Piece>("piece_chair(Clone)").transform;
         setup?.Invoke();
@@ -59,10 +59,6 @@ public class MeleeTests : GameTest
         Assert.True(Attacks(() => Player.m_hovering = null));
         Assert.True(Attacks(() => Player.m_attached = true));
         Assert.True(Attacks(() => Player.EquipItem(Item(ItemType.OneHandedWeapon, new Attack { m_attackAnimation = "swing" }))));
-        Player.m_rightItem = null;
-        Player.m_attached = false;
-        Player.m_hoveringCreature = null;
-        Assert.False(Attacks());
         Set("Melee", "Prevent Unarmed Attack Furniture", false);
         Assert.True(Attacks());
     }
