@@ -94,5 +94,5 @@ namespace UnityEngine
         public static int Max(int a, int b) => Math.Max(a, b);
     }
 
-    public enum KeyCode { None = 0, Space = 32, G = 103, Mouse1 = 324 }
+    public enum KeyCode { None = 0, Space = 32, Mouse1 = 324 }
 }
