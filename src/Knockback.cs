@@ -82,10 +82,10 @@ namespace ZenCombat.Section
                     foreach (var (key, value) in AttackAnim.Value.ToDictionary(':').AsTuple())
                     {
                         // A factor that does not parse falls back to 1.0, which is vanilla force.
-                        // If two names differ only by case, both lowercase to the same key and Add
-                        // throws.
-                        AttackAnimValues.Add(key.ToLower(),
-                            (float.TryParse(value, System.Globalization.NumberStyles.Float, culture, out var pushback) ? pushback : 1.0F));
+                        // If two names differ only by case, both lowercase to the same key and the
+                        // later entry wins.
+                        AttackAnimValues[key.ToLower()] =
+                            (float.TryParse(value, System.Globalization.NumberStyles.Float, culture, out var pushback) ? pushback : 1.0F);
                     }
                 };
                 rebuild(null, null);
