@@ -155,14 +155,14 @@ internal static class MeleeReliableBlock
 {
     public static class Configs
     {
-        public static readonly ConfigEntry<bool> BlockChargesEnabled = Define(true, "Melee",
+        public static readonly ConfigEntry<bool> BlockChargesEnabled = Define(true, Melee.Configs.SECTION_MELEE,
             "Block Charges - Active", true,
             "Enable the Block Charges mechanism. (Vanilla: false)\r\n" +
             "Block charges are like procs that go off after a fixed number of blocks.\r\n" +
             "[restart required for changes to take effect]");
 
         public static readonly ConfigEntry<StringList> BlockChargeAllowedItems = Define(
-            true, "Melee",
+            true, Melee.Configs.SECTION_MELEE,
             "Block Charges - Items",
             new StringList()
             {
@@ -174,7 +174,7 @@ internal static class MeleeReliableBlock
             "Item prefab names and the number of blocks required before activation.\r\n" +
             "[restart required for changes to take effect]");
 
-        public static readonly ConfigEntry<ReliableBlockMode> ReliableBlock = Define(true, "Melee",
+        public static readonly ConfigEntry<ReliableBlockMode> ReliableBlock = Define(true, Melee.Configs.SECTION_MELEE,
             "Reliable Block", ReliableBlockMode.TowerShields,
             "When blocking if the attack exceeds your block armor and staggers you \r\n" +
             "your block will still apply defense as long as you have stamina.\r\n" +
